@@ -85,8 +85,8 @@ namespace Rendario.TileAcquisition.SalEngine
                 stopRequested = false;
                 this.destinationFolder = destinationFolder;
                 this.projectPath = projectPath;
-                ThreadPool.QueueUserWorkItem(new WaitCallback(Run), tileSet);
                 TileAcquisitionState = TileAcquisitionState.Acquiring;
+                ThreadPool.QueueUserWorkItem(new WaitCallback(Run), tileSet);
             }
             else
             {
