@@ -145,7 +145,6 @@ namespace Rendario.Applications.SAL.Infrastructure
     {
         public Length TargetValueNoDegauss
         {
-            get { return TargetValue; }
             set { TargetValue = value; }
         }
     }

@@ -20,15 +20,9 @@ namespace RENDARIO.Applications.GenericInterface.Version2
         public ProjectInfo(Guid projectGuid, string projectName, uint rows, uint columns)
         {
             ProjectGuid = projectGuid;
-            ProjectName = projectName;
-            Rows = rows;
-            Columns = columns;
         }
 
         public Guid ProjectGuid { get; private set; }
-        public string ProjectName { get; private set; }
-        public uint Rows { get; private set; }
-        public uint Columns { get; private set; }
     }
 
     public class DetectorReadyResult
