@@ -59,6 +59,7 @@ namespace RENDARIO.Applications.TiLE.Tests
             set.InitialAutoStigmation = true;
             set.WorkingDistance = new Length(4e-3, LinearUnit.Meters);
             var microscope = TileAcquisitionSalEngine.SalMicroscope;
+            microscope.Positioning.BeamTravel.MoveStageToUnderBeam(BeamType.Ion);
             var beam = microscope.Beams.ElectronBeam;
             var engine = new TileAcquisitionSalEngine();
             var calibrations = new List<bool>();

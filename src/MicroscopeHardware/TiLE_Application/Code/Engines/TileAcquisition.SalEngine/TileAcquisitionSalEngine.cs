@@ -187,7 +187,7 @@ namespace Rendario.TileAcquisition.SalEngine
                     if (SalMicroscope.Positioning.BeamTravel.IsAvailable)
                     {
                         var stageBeamType = SalMicroscope.Positioning.BeamTravel.StageIsUnderWhichBeam();
-                        if (stageBeamType == Rendario.Common.Metadata.BeamType.Unknown)
+                        if (stageBeamType != beamType)
                         {
                             SalMicroscope.Positioning.BeamTravel.MoveStageToUnderBeam(beamType);
                         }
