@@ -167,16 +167,16 @@ namespace Rendario.TileAcquisition.SalEngine
                 Rendario.Common.Metadata.BeamType beamType = tileSetDefinition.BeamType;
 
                 Rendario.Common.Quantities.Angle sr = (Rendario.Common.Quantities.Angle) tileSetDefinition.ScanRotation;
-                Rendario.Types.Length hfw = (tileSetDefinition.HorizontalFieldWidth * tileSetDefinition.BeamResolution.Height / tileSetDefinition.BeamResolution.Width);
+                Rendario.Types.Length verticalFieldWidth = (tileSetDefinition.HorizontalFieldWidth * tileSetDefinition.BeamResolution.Height / tileSetDefinition.BeamResolution.Width);
 
                 PointLength originTopLeft =
                     StagePositioning.CenterToTopLeft(
                         Convert(tileSetDefinition.TileOrigin), tileSetDefinition.Columns,
                         tileSetDefinition.HorizontalFieldWidth, tileSetDefinition.OverlapHorizontal,
-                        tileSetDefinition.Rows, hfw, tileSetDefinition.OverlapVertical, (Rendario.Types.Angle) sr);
+                        tileSetDefinition.Rows, verticalFieldWidth, tileSetDefinition.OverlapVertical, (Rendario.Types.Angle) sr);
 
                 StagePositioning sp = new StagePositioning(originTopLeft, tileSetDefinition.HorizontalFieldWidth,
-                                              hfw, tileSetDefinition.OverlapHorizontal, tileSetDefinition.OverlapVertical,
+                                              verticalFieldWidth, tileSetDefinition.OverlapHorizontal, tileSetDefinition.OverlapVertical,
                                               tileSetDefinition.StageCorrectionEnabled, tileSetDefinition.StageCorrectionX,
                                               tileSetDefinition.StageCorrectionY, (Rendario.Types.Angle) sr);
 
