@@ -166,19 +166,18 @@ namespace Rendario.TileAcquisition.SalEngine
 
                 Rendario.Common.Metadata.BeamType beamType = tileSetDefinition.BeamType;
 
-                Rendario.Common.Quantities.Angle sr = (Rendario.Common.Quantities.Angle) tileSetDefinition.ScanRotation;
                 Rendario.Types.Length verticalFieldWidth = (tileSetDefinition.HorizontalFieldWidth * tileSetDefinition.BeamResolution.Height / tileSetDefinition.BeamResolution.Width);
 
                 PointLength originTopLeft =
                     StagePositioning.CenterToTopLeft(
                         Convert(tileSetDefinition.TileOrigin), tileSetDefinition.Columns,
                         tileSetDefinition.HorizontalFieldWidth, tileSetDefinition.OverlapHorizontal,
-                        tileSetDefinition.Rows, verticalFieldWidth, tileSetDefinition.OverlapVertical, (Rendario.Types.Angle) sr);
+                        tileSetDefinition.Rows, verticalFieldWidth, tileSetDefinition.OverlapVertical, tileSetDefinition.ScanRotation);
 
                 StagePositioning sp = new StagePositioning(originTopLeft, tileSetDefinition.HorizontalFieldWidth,
                                               verticalFieldWidth, tileSetDefinition.OverlapHorizontal, tileSetDefinition.OverlapVertical,
                                               tileSetDefinition.StageCorrectionEnabled, tileSetDefinition.StageCorrectionX,
-                                              tileSetDefinition.StageCorrectionY, (Rendario.Types.Angle) sr);
+                                              tileSetDefinition.StageCorrectionY, tileSetDefinition.ScanRotation);
 
                 OnStarted();
                 try
