@@ -435,10 +435,7 @@ namespace Rendario.TileAcquisition.SalEngine
                 {
                     OnStageRotationCalibrationChanged(true, tileSetDefinition.BeamType, tileSetDefinition.ScanRotationOffsets);
                     
-                    Rendario.Types.Angle tempAngle = tileSetDefinition.ScanRotation;
-                    tempAngle = tempAngle + tileSetDefinition.ScanRotationOffsets;
-
-                    SalMicroscope.Beams[tileSetDefinition.BeamType].ScanRotation.TargetValue = (Rendario.Common.Quantities.Angle) tempAngle;
+                    SalMicroscope.Beams[tileSetDefinition.BeamType].ScanRotation.TargetValue = (Rendario.Common.Quantities.Angle) (tileSetDefinition.ScanRotation + tileSetDefinition.ScanRotationOffsets);
                 }                
         }
 
@@ -449,8 +446,7 @@ namespace Rendario.TileAcquisition.SalEngine
                 SalMicroscope.Beams[tileSetDefinition.BeamType].ScanRotation.IsControllable)
             {
                 OnStageRotationCalibrationChanged(false, tileSetDefinition.BeamType, tileSetDefinition.ScanRotationOffsets);
-                Rendario.Common.Quantities.Angle tempAngle = (Rendario.Common.Quantities.Angle) tileSetDefinition.ScanRotation;
-                SalMicroscope.Beams[tileSetDefinition.BeamType].ScanRotation.TargetValue = tempAngle;
+                SalMicroscope.Beams[tileSetDefinition.BeamType].ScanRotation.TargetValue = (Rendario.Common.Quantities.Angle) tileSetDefinition.ScanRotation;
             }
         }
 
