@@ -528,13 +528,13 @@ namespace Rendario.TileAcquisition.SalEngine
             if(tileSetDefinition.Quads == null || tileSetDefinition.Quads.Count == 0)
             {
                 var imgDataSource = SalMicroscope.Imaging.ImageDataSourceManager.GetDefaultImageDataSource(beamType);
-                images.Add(imgDataSource, (AdornedImage) imgDataSource.GrabImage(imgSettings));
+                images.Add(imgDataSource, imgDataSource.GrabImage(imgSettings));
             }
             else if(tileSetDefinition.Quads.Count == 1)
             {
                 int index = tileSetDefinition.Quads[0].Item1;
                 var imgDataSource = SalMicroscope.Imaging.ImageDataSourceManager.GetImageDataSource(beamType, index);
-                images.Add(imgDataSource, (AdornedImage)imgDataSource.GrabImage(imgSettings));
+                images.Add(imgDataSource, imgDataSource.GrabImage(imgSettings));
             }
             else
             {
